@@ -45,20 +45,28 @@ namespace seltetra.Tests
             }
         }
 
-        private static string Run(out int exitCode, params string[] args)
+        private static string Capture(Action action)
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                exitCode = Program.Main(args);
+                action();
             }
             finally
             {
                 Console.SetOut(console);
             }
             return output.ToString();
+        }
+
+        private static string Run(out int exitCode, params string[] args)
+        {
+            int code = 0;
+            string output = Capture(() => code = Program.Main(args));
+            exitCode = code;
+            return output;
         }
 
         private static string Stores(string wmiValue, string fileValue)
@@ -185,18 +193,8 @@ namespace seltetra.Tests
             ConsoleLogger logger = new ConsoleLogger();
             logger.DebugLevel = 1;
             WmiHelper wmiHelper = new WmiHelper(logger);
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assert.Null(wmiHelper.TagDeviceWmi(""));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("Exception During TagDeviceWmi UUID value is null or empty", output.ToString());
+            string output = Capture(() => Assert.Null(wmiHelper.TagDeviceWmi("")));
+            Assert.Contains("Exception During TagDeviceWmi UUID value is null or empty", output);
             Assert.False(wmiHelper.CheckDravovikAssetNamespace());
         }
 
