@@ -47,27 +47,27 @@ namespace seltetra
             catch (System.UnauthorizedAccessException e)
             {
                 if (Logger != null)
-                    Logger.ErrorFormat("ExecuteWQL: UnauthorizedAccessException", e);
+                    Logger.ErrorFormat("ExecuteWQL: UnauthorizedAccessException {0}", e);
             }
             catch (System.Runtime.InteropServices.COMException e)
             {
                 if (Logger != null)
-                    Logger.ErrorFormat("ExecuteWQL: COMException", e);
+                    Logger.ErrorFormat("ExecuteWQL: COMException {0}", e);
             }
             catch (ManagementException e)
             {
 
                 if (Logger != null)
-                    Logger.ErrorFormat("ExecuteWQL: ManagementException", e);
+                    Logger.ErrorFormat("ExecuteWQL: ManagementException {0}", e);
                 ManagementStatus status = e.ErrorCode;
                 if (Logger != null)
-                    Logger.ErrorFormat("ExecuteWQL: ManagementException", status);
+                    Logger.ErrorFormat("ExecuteWQL: ManagementException {0}", status);
 
             }
             catch (Exception e)
             {
                 if (Logger != null)
-                    Logger.ErrorFormat("ExecuteWQL: Exception", e);
+                    Logger.ErrorFormat("ExecuteWQL: Exception {0}", e);
             }
             finally
             {

@@ -119,8 +119,7 @@ namespace seltetra {
         }
 
         public bool ModifyWMI(string UUID) {
-            bool retval = false;            
-                CreateDravovikAssetObject(UUID);
+            bool retval = CreateDravovikAssetObject(UUID);
             Disconnect();
             return retval;
         }
@@ -267,7 +266,7 @@ namespace seltetra {
                     Logger.ErrorFormat("Exception During CreateDravovikAssetObject {0}", ex);
                 }
             }
-            return true;
+            return false;
         }
 
         public bool CheckDravovikAssetNamespace() {

@@ -127,6 +127,7 @@ namespace seltetra.Tests
             int exitCode;
             Run(out exitCode, "tag", "old-uuid");
             AssertTagged(Run(out exitCode, "modify", "new-uuid"), exitCode, "new-uuid");
+            Assert.True(new WmiHelper(null).ModifyWMI("newer-uuid"));
         }
 
         [Fact]
