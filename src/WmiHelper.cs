@@ -130,10 +130,10 @@ namespace seltetra {
                 // A bare class name resolves inside wmiScopeClass; Get throws when the namespace
                 // or class is missing, which gives false.
                 ManagementPath path = new ManagementPath("DravovikAssetTag");
-                ManagementClass wmiNamespace = new ManagementClass(wmiScopeClass, path, null);
-                wmiNamespace.Get();
+                ManagementClass assetClass = new ManagementClass(wmiScopeClass, path, null);
+                assetClass.Get();
 
-                bool found = wmiNamespace.ClassPath.IsClass;
+                bool found = assetClass.ClassPath.IsClass;
                 if (found) {
                     if(Logger != null) {
                         Logger.DebugFormat("CheckDravovikAssetClass retruned {0}", found);
@@ -161,10 +161,9 @@ namespace seltetra {
             try {
                 // Id is the key, so this path names the single stored instance.
                 ManagementPath path = new ManagementPath("DravovikAssetTag.Id='1'");
-                ManagementObject wmiNamespace = new ManagementObject(wmiScopeClass, path, null);
-                wmiNamespace.Get();
-                wmivalue = wmiNamespace["UUID"].ToString();
-                bool found = wmiNamespace.ClassPath.IsInstance;
+                ManagementObject assetTag = new ManagementObject(wmiScopeClass, path, null);
+                assetTag.Get();
+                wmivalue = assetTag["UUID"].ToString();
 
                 if (!string.IsNullOrEmpty(wmivalue)){
                     retval = true;
@@ -191,10 +190,9 @@ namespace seltetra {
             bool retval = false;
             try {
                 ManagementPath path = new ManagementPath("DravovikAssetTag.Id='1'");
-                ManagementObject wmiNamespace = new ManagementObject(wmiScopeClass, path, null);
-                wmiNamespace.Get();
-                wmivalue = wmiNamespace["UUID"].ToString();
-                bool found = wmiNamespace.ClassPath.IsInstance;
+                ManagementObject assetTag = new ManagementObject(wmiScopeClass, path, null);
+                assetTag.Get();
+                wmivalue = assetTag["UUID"].ToString();
 
                 if (!string.IsNullOrEmpty(wmivalue)) {
                     retval = true;
@@ -249,13 +247,12 @@ namespace seltetra {
             ManagementPath path = new ManagementPath("DravovikAssetTag");
             ManagementClass DravovikAsset = new ManagementClass(wmiScopeClass, path, null);
 
-            string value = UUID;
             try {
                 ManagementObject assetTag = DravovikAsset.CreateInstance();
                 // The key is always 1, so each write replaces the one instance rather than adding
                 // another.
                 assetTag["Id"] = 1;
-                assetTag["UUID"] = value;
+                assetTag["UUID"] = UUID;
 
                 PutOptions options = new PutOptions();
                 options.Type = PutType.UpdateOrCreate;
