@@ -12,7 +12,7 @@ namespace seltetra
         #region Private variables
 
         private int debugLevel;
-        private string paramReplacestart = "{";
+        private string paramReplaceStart = "{";
         private string paramReplaceEnd = "}";
         #endregion
         #region Public Methods
@@ -32,7 +32,7 @@ namespace seltetra
 
             if (debugLevel > 3)
             {
-                string parsedString = paramReplacestart + "0" + paramReplaceEnd;
+                string parsedString = paramReplaceStart + "0" + paramReplaceEnd;
                 if (o1 != null)
                 {
                     s = s.Replace(parsedString, o1.ToString());
@@ -42,7 +42,7 @@ namespace seltetra
                     s = s.Replace(parsedString, "null");
                 }
 
-                parsedString = paramReplacestart + "1" + paramReplaceEnd;
+                parsedString = paramReplaceStart + "1" + paramReplaceEnd;
                 if (o2 != null)
                 {
                     s = s.Replace(parsedString, o2.ToString());
@@ -60,7 +60,7 @@ namespace seltetra
         { 
             if (debugLevel > 3)
             {
-                string parsedString = paramReplacestart + "0" + paramReplaceEnd;
+                string parsedString = paramReplaceStart + "0" + paramReplaceEnd;
                 if (o != null)
                 {
                     s = s.Replace(parsedString, o.ToString());
@@ -84,7 +84,7 @@ namespace seltetra
         public void ErrorFormat(string s, object o)
         {
 
-            string parsedString = paramReplacestart + "0" + paramReplaceEnd;
+            string parsedString = paramReplaceStart + "0" + paramReplaceEnd;
             // At levels 1 to 3 an exception is shown by its Message only; at level 4 and up the
             // else branch prints its full ToString, including the stack trace.
             if (o is Exception && (debugLevel <= 3 && debugLevel > 0 ) )

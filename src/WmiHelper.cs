@@ -15,7 +15,7 @@ namespace seltetra {
             return wmiScopeNamespace.IsConnected;
         }
         
-        public ManagementScope ScopeNamspace { get { return wmiScopeNamespace;} }
+        public ManagementScope ScopeNamespace { get { return wmiScopeNamespace;} }
 
         public bool IsConnectedClass() {
             return wmiScopeClass.IsConnected;
@@ -63,7 +63,7 @@ namespace seltetra {
                     // Order matters: the class lives inside the namespace, and the instance needs
                     // the class.
                     if (!CheckDravovikAssetNamespace()) {
-                        CreateDravovikAssetNamspace();
+                        CreateDravovikAssetNamespace();
                     }
 
                     if (!CheckDravovikAssetClass()) {
@@ -292,7 +292,7 @@ namespace seltetra {
         /// <summary>
         /// Any error gives false and nothing is logged.
         /// </summary>
-        public bool CreateDravovikAssetNamspace() {
+        public bool CreateDravovikAssetNamespace() {
             try {
                 ManagementPath path = new ManagementPath("__NAMESPACE");
                 ManagementClass namespaceClass = new ManagementClass(wmiScopeNamespace, path, null);
