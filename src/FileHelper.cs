@@ -169,9 +169,7 @@ namespace seltetra
             // then we need to remove bin and Windows Agent as well
             if (!string.IsNullOrEmpty(installfolder))
             {
-                DirectoryInfo WindowsAgentDir = null;
-                
-                WindowsAgentDir = GetParent(installfolder);
+                DirectoryInfo WindowsAgentDir = GetParent(installfolder);
                 if (WindowsAgentDir != null)
                     WindowsAgentDir = GetParent(WindowsAgentDir.FullName);
 
